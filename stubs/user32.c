@@ -47,3 +47,26 @@ int SystemParametersInfo(uint32_t uiAction, uint32_t uiParam, void *pvParam, uin
     errno = EINVAL;
     return 0;
 }
+
+/* Delivers the message as Mono's Windows Forms takes one from another process: a ClientMessage. */
+int PostMessage(void *hWnd, uint32_t Msg, uintptr_t wParam, intptr_t lParam)
+{
+    if (hWnd == NULL)
+    {
+        errno = EINVAL;
+        return 0;
+    }
+    Display *dpy = display();
+    XEvent event = { 0 };
+    event.xclient.type = ClientMessage;
+    event.xclient.window = (Window)hWnd;
+    event.xclient.message_type = XInternAtom(dpy, "_SWF_PostMessageAtom", False);
+    event.xclient.format = 32;
+    event.xclient.data.l[0] = (long)hWnd;
+    event.xclient.data.l[1] = (long)Msg;
+    event.xclient.data.l[2] = (long)wParam;
+    event.xclient.data.l[3] = (long)lParam;
+    XSendEvent(dpy, (Window)hWnd, False, NoEventMask, &event);
+    XSync(dpy, False);
+    return 1;
+}
