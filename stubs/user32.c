@@ -3,6 +3,7 @@
 #include <stdint.h>
 #include <X11/Xlib.h>
 #include <X11/Xatom.h>
+#include <X11/extensions/XRes.h>
 
 #define SPI_GETFOREGROUNDLOCKTIMEOUT 0x2000
 #define SPI_SETFOREGROUNDLOCKTIMEOUT 0x2001
@@ -14,6 +15,28 @@ static Display *display(void)
     if (dpy == NULL)
         dpy = XOpenDisplay(NULL);
     return dpy;
+}
+
+static int s_xErrorCode = Success;
+
+static int OnXError(Display *dpy, XErrorEvent *error)
+{
+    s_xErrorCode = error->error_code;
+    return 0;
+}
+
+/* Catches the X errors of this connection's requests until EndCatchXErrors, which tells whether there was one. */
+static XErrorHandler BeginCatchXErrors(void)
+{
+    s_xErrorCode = Success;
+    return XSetErrorHandler(OnXError);
+}
+
+static int EndCatchXErrors(Display *dpy, XErrorHandler oldHandler)
+{
+    XSync(dpy, False);
+    XSetErrorHandler(oldHandler);
+    return s_xErrorCode != Success;
 }
 
 /* The foreground lock timeout belongs to the whole display: a CARDINAL property of the root window. */
@@ -66,7 +89,93 @@ int PostMessage(void *hWnd, uint32_t Msg, uintptr_t wParam, intptr_t lParam)
     event.xclient.data.l[1] = (long)Msg;
     event.xclient.data.l[2] = (long)wParam;
     event.xclient.data.l[3] = (long)lParam;
+    XErrorHandler oldHandler = BeginCatchXErrors();
     XSendEvent(dpy, (Window)hWnd, False, NoEventMask, &event);
-    XSync(dpy, False);
+    if (EndCatchXErrors(dpy, oldHandler))
+    {
+        errno = EINVAL;
+        return 0;
+    }
+    return 1;
+}
+
+/* The window that has the input focus; with the focus PointerRoot, the top-level window under the pointer. */
+void *GetForegroundWindow(void)
+{
+    Display *dpy = display();
+    Window focus, root = DefaultRootWindow(dpy), rootReturn, child = None;
+    int revert, x, y;
+    unsigned int mask;
+    XGetInputFocus(dpy, &focus, &revert);
+    if (focus != PointerRoot)
+        return (void *)focus;
+    XQueryPointer(dpy, root, &rootReturn, &child, &x, &y, &x, &y, &mask);
+    return (void *)(child != None ? child : root);
+}
+
+/* Raises the top-level window that holds hWnd and gives hWnd the input focus. */
+int SetForegroundWindow(void *hWnd)
+{
+    if (hWnd == NULL)
+    {
+        errno = EINVAL;
+        return 0;
+    }
+    Display *dpy = display();
+    Window window = (Window)hWnd, root, parent, *children;
+    unsigned int count;
+    XErrorHandler oldHandler = BeginCatchXErrors();
+    while (XQueryTree(dpy, window, &root, &parent, &children, &count))
+    {
+        if (children != NULL)
+            XFree(children);
+        if (parent == root)
+            break;
+        window = parent;
+    }
+    XRaiseWindow(dpy, window);
+    XSetInputFocus(dpy, (Window)hWnd, RevertToParent, CurrentTime);
+    if (EndCatchXErrors(dpy, oldHandler))
+    {
+        errno = EINVAL;
+        return 0;
+    }
+    return 1;
+}
+
+/* X knows no threads: the id of the process that owns the window, which is also that of its main thread. */
+uint32_t GetWindowThreadProcessId(void *hWnd, uint32_t *lpdwProcessId)
+{
+    Display *dpy = display();
+    XResClientIdSpec spec = { (XID)hWnd, XRES_CLIENT_ID_PID_MASK };
+    XResClientIdValue *ids = NULL;
+    long count = 0;
+    pid_t pid = -1;
+    XErrorHandler oldHandler = BeginCatchXErrors();
+    if (XResQueryClientIds(dpy, 1, &spec, &count, &ids) == Success)
+    {
+        for (long i = 0; i < count && pid <= 0; i++)
+            pid = XResGetClientPid(&ids[i]);
+        XResClientIdsDestroy(count, ids);
+    }
+    EndCatchXErrors(dpy, oldHandler);
+    if (pid <= 0)
+    {
+        errno = ESRCH;
+        return 0;
+    }
+    if (lpdwProcessId != NULL)
+        *lpdwProcessId = (uint32_t)pid;
+    return (uint32_t)pid;
+}
+
+/* X keeps no input state per thread: only what Windows checks of the two ids. */
+int AttachThreadInput(uint32_t idAttach, uint32_t idAttachTo, int fAttach)
+{
+    if (idAttach == 0 || idAttachTo == 0 || idAttach == idAttachTo)
+    {
+        errno = EINVAL;
+        return 0;
+    }
     return 1;
 }

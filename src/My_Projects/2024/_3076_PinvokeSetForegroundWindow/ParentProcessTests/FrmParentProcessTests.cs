@@ -49,6 +49,10 @@ namespace ParentProcess.Tests
         internal static extern int XSendEvent(IntPtr display, IntPtr window, bool propagate, IntPtr eventMask, long[] xEvent);
         [DllImport("libX11.so.6")]
         internal static extern int XFree(IntPtr data);
+        [DllImport("libX11.so.6")]
+        internal static extern int XGetInputFocus(IntPtr display, out IntPtr focus, out int revertTo);
+        [DllImport("libX11.so.6")]
+        internal static extern int XSetInputFocus(IntPtr display, IntPtr focus, int revertTo, IntPtr time);
         #endregion
 
         #region helpers
@@ -130,6 +134,24 @@ namespace ParentProcess.Tests
                 XCloseDisplay(display);
             }
         }
+
+        // Gives the input focus to the parent of the given window, where that isn't zero; returns the focus.
+        private static IntPtr InputFocus(IntPtr childOfFocus)
+        {
+            IntPtr display = XOpenDisplay(IntPtr.Zero);
+            if (childOfFocus != IntPtr.Zero)
+            {
+                XQueryTree(display, childOfFocus, out IntPtr root, out IntPtr parent, out IntPtr children, out int count);
+                XFree(children);
+                XSetInputFocus(display, parent, 0, IntPtr.Zero);
+            }
+            XGetInputFocus(display, out IntPtr focus, out int revertTo);
+            XCloseDisplay(display);
+            return focus;
+        }
+
+        private static string ResourceText(string name) =>
+            new ResourceManager("ParentProcess.Properties.Resources", typeof(FrmParentProcess).Assembly).GetString(name);
 
         private static string NewestErrorLog() =>
             new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).GetFiles("*_Errors_*.log")
@@ -219,8 +241,7 @@ namespace ParentProcess.Tests
             try
             {
                 Click(form, "btnRunChildProcess");
-                Assert.Equal(new ResourceManager(typeof(FrmParentProcess).Namespace + ".Properties.Resources", typeof(FrmParentProcess).Assembly).GetString("ERR_CAPTION"),
-                    Assert.Single(m_errorBoxes));
+                Assert.Equal(ResourceText("ERR_CAPTION"), Assert.Single(m_errorBoxes));
                 Assert.Matches(@"^\W*\*\*\* \d\d-\d\d-\d{4}T\d\d-\d\d-\d\d .+ 'ParentProcess' .+:\r?\n--- \d\d-\d\d-\d{4}T\d\d-\d\d-\d\d:\r?\nSystem\.IO\.FileNotFoundException: .*ChildProcess\.exe",
                     NewestErrorLog());
                 Assert.True(Find(form, "btnRunChildProcess").Enabled);
@@ -229,6 +250,47 @@ namespace ParentProcess.Tests
             {
                 form.Close();
                 File.Move(childFile + ".away", childFile);
+            }
+        }
+
+        [Fact]
+        public void Switch_FirstTickBringsParentToForegroundAndSecondStopsChildWithoutWindow()
+        {
+            FrmParentProcess form = ShowForm();
+            try
+            {
+                Click(form, "btnRunChildProcess");
+                Process child = ChildProcess(form);
+                // The parent's top-level window: the foreground thread is the parent's own, so AttachThreadInput fails.
+                InputFocus(form.Handle);
+                Assert.True(WaitFor(() => InputFocus(IntPtr.Zero) == form.Handle));
+                Assert.Matches(@"--- .+:\r?\nError code: 22 \(0x00000016\)\r?\nError message: \w.*\r?\nContext: AttachThreadInput\(foregroundWindowThreadId, parentThreadId, true\)",
+                    NewestErrorLog());
+                Assert.True(WaitFor(() => m_errorBoxes.Count > 0 && Find(form, "btnRunChildProcess").Enabled));
+                Assert.True(child.HasExited);
+                Assert.Contains(ResourceText("ERR_MSG_NOT_FOUND_CHILD_WINDOW"), NewestErrorLog());
+            }
+            finally
+            {
+                form.Close();
+            }
+        }
+
+        [Fact]
+        public void Switch_Unchecked_TicksChangeNothing()
+        {
+            FrmParentProcess form = ShowForm();
+            try
+            {
+                Click(form, "btnRunChildProcess");
+                Process child = ChildProcess(form);
+                ((CheckBox)Find(form, "chkUseSwitch")).Checked = false;
+                Assert.False(WaitFor(() => InputFocus(IntPtr.Zero) == form.Handle || m_errorBoxes.Count > 0 || child.HasExited));
+                Assert.True(Find(form, "btnStopChildProcess").Enabled);
+            }
+            finally
+            {
+                form.Close();
             }
         }
 
