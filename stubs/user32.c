@@ -25,7 +25,8 @@ static int OnXError(Display *dpy, XErrorEvent *error)
     return 0;
 }
 
-/* Catches the X errors of this connection's requests until EndCatchXErrors, which tells whether there was one. */
+/* Catches the X errors of this connection's requests until EndCatchXErrors, which tells whether there was one
+   (and sets errno to EINVAL where there was). */
 static XErrorHandler BeginCatchXErrors(void)
 {
     s_xErrorCode = Success;
@@ -36,7 +37,10 @@ static int EndCatchXErrors(Display *dpy, XErrorHandler oldHandler)
 {
     XSync(dpy, False);
     XSetErrorHandler(oldHandler);
-    return s_xErrorCode != Success;
+    if (s_xErrorCode == Success)
+        return 0;
+    errno = EINVAL;
+    return 1;
 }
 
 /* The foreground lock timeout belongs to the whole display: a CARDINAL property of the root window. */
@@ -91,12 +95,7 @@ int PostMessage(void *hWnd, uint32_t Msg, uintptr_t wParam, intptr_t lParam)
     event.xclient.data.l[3] = (long)lParam;
     XErrorHandler oldHandler = BeginCatchXErrors();
     XSendEvent(dpy, (Window)hWnd, False, NoEventMask, &event);
-    if (EndCatchXErrors(dpy, oldHandler))
-    {
-        errno = EINVAL;
-        return 0;
-    }
-    return 1;
+    return !EndCatchXErrors(dpy, oldHandler);
 }
 
 /* The window that has the input focus; with the focus PointerRoot, the top-level window under the pointer. */
@@ -135,12 +134,7 @@ int SetForegroundWindow(void *hWnd)
     }
     XRaiseWindow(dpy, window);
     XSetInputFocus(dpy, (Window)hWnd, RevertToParent, CurrentTime);
-    if (EndCatchXErrors(dpy, oldHandler))
-    {
-        errno = EINVAL;
-        return 0;
-    }
-    return 1;
+    return !EndCatchXErrors(dpy, oldHandler);
 }
 
 /* X knows no threads: the id of the process that owns the window, which is also that of its main thread. */
