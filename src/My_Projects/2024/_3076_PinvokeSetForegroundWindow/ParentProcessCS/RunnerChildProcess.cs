@@ -68,9 +68,11 @@ namespace ParentProcess
             try
             {
                 m_childProcess.CloseMainWindow();
-                m_childProcess.WaitForExit(5000);
-                m_childProcess.Dispose();
-                m_childProcess = null; // deffered dispose
+                if (m_childProcess.WaitForExit(5000))
+                { // else killed in finally
+                    m_childProcess.Dispose();
+                    m_childProcess = null; // deffered dispose
+                }
             }
             catch
             {

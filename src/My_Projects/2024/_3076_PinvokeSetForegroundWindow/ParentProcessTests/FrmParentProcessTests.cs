@@ -19,6 +19,7 @@ namespace ParentProcess.Tests
         private const UInt32 TIME_OUT = 200000;
         private const string CHILD_CAPTION = "Child process";
         private const int WAIT_MS = 10000;
+        private const int SIGSTOP = 19;
         #endregion
 
         #region member vars
@@ -53,6 +54,10 @@ namespace ParentProcess.Tests
         internal static extern int XGetInputFocus(IntPtr display, out IntPtr focus, out int revertTo);
         [DllImport("libX11.so.6")]
         internal static extern int XSetInputFocus(IntPtr display, IntPtr focus, int revertTo, IntPtr time);
+
+        // A child that hangs: stopped, it doesn't end on the close request.
+        [DllImport("libc")]
+        internal static extern int kill(int pid, int sig);
         #endregion
 
         #region helpers
@@ -206,6 +211,26 @@ namespace ParentProcess.Tests
                 Assert.True(child.HasExited);
                 Assert.True(Find(form, "btnRunChildProcess").Enabled);
                 Assert.False(Find(form, "btnStopChildProcess").Enabled);
+            }
+            finally
+            {
+                form.Close();
+            }
+        }
+
+        [Fact]
+        public void Stop_KillsChildThatDoesNotEnd()
+        {
+            FrmParentProcess form = ShowForm();
+            try
+            {
+                ((CheckBox)Find(form, "chkUseSwitch")).Checked = false;
+                Click(form, "btnRunChildProcess");
+                Process child = ChildProcess(form);
+                Assert.Equal(0, kill(child.Id, SIGSTOP));
+                Click(form, "btnStopChildProcess");
+                Assert.True(child.WaitForExit(WAIT_MS));
+                Assert.True(Find(form, "btnRunChildProcess").Enabled);
             }
             finally
             {
