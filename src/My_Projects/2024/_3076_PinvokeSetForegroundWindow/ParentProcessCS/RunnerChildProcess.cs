@@ -81,7 +81,8 @@ namespace ParentProcess
             {
                 if (!(m_childProcess == null))
                 { // deffered dispose
-                    m_childProcess.Kill();
+                    if (!m_childProcess.HasExited) // ended on its own
+                        m_childProcess.Kill();
                     m_childProcess = null;
                 }
             }

@@ -239,6 +239,27 @@ namespace ParentProcess.Tests
         }
 
         [Fact]
+        public void Stop_ChildThatHasEnded_EnablesRun()
+        {
+            FrmParentProcess form = ShowForm();
+            try
+            {
+                ((CheckBox)Find(form, "chkUseSwitch")).Checked = false;
+                Click(form, "btnRunChildProcess");
+                Process child = ChildProcess(form);
+                child.Kill();
+                Assert.True(child.WaitForExit(WAIT_MS));
+                Click(form, "btnStopChildProcess");
+                Assert.True(Find(form, "btnRunChildProcess").Enabled);
+                Assert.Empty(m_errorBoxes);
+            }
+            finally
+            {
+                form.Close();
+            }
+        }
+
+        [Fact]
         public void ChildClosedByUser_AsksParentToStopIt()
         {
             FrmParentProcess form = ShowForm();
