@@ -35,7 +35,7 @@ namespace ParentProcess
 
         private RunnerChildProcess m_runnerChildProcess = null;
 
-        int m_chidProcessId = 0;
+        int m_childProcessId = 0;
 
         private bool m_isChildProcessMainWindowActivated = false;
 
@@ -162,7 +162,7 @@ namespace ParentProcess
             if (!SystemParametersInfo(SPI_GETFOREGROUNDLOCKTIMEOUT, 0, m_ptrOldTimeOut, 0))
             {
                 strErrMsg = GetWin32ErrorMsg((UInt32)Marshal.GetLastWin32Error(), "SystemParametersInfo(SPI_GETFOREGROUNDLOCKTIMEOUT,...)");
-                WtiteToLog(strErrMsg);
+                WriteToLog(strErrMsg);
                 ShowErrorMsg(strErrMsg);
             }
             else
@@ -174,7 +174,7 @@ namespace ParentProcess
                 if (!SystemParametersInfo(SPI_SETFOREGROUNDLOCKTIMEOUT, 0, IntPtr.Zero, SPIF_SENDCHANGE))
                 {
                     strErrMsg = GetWin32ErrorMsg((UInt32)Marshal.GetLastWin32Error(), "SystemParametersInfo(..., 0, ...)");
-                    WtiteToLog(strErrMsg);
+                    WriteToLog(strErrMsg);
                     ShowErrorMsg(strErrMsg);
                 }
             }
@@ -261,7 +261,7 @@ namespace ParentProcess
             MessageBox.Show(m_IsActivated ? this : null, errMsg, ERR_CAPTION, MessageBoxButtons.OK, MessageBoxIcon.Error);
 
         }
-        private void WtiteToLog(string errMsg)
+        private void WriteToLog(string errMsg)
         {
             // NOTE: The log file is created only when there is an error.
             if (String.IsNullOrEmpty(errMsg))
@@ -295,7 +295,7 @@ namespace ParentProcess
             catch (Exception exc)
             {
                 string strErrMsg = exc.ToString();
-                WtiteToLog(strErrMsg);
+                WriteToLog(strErrMsg);
                 ShowErrorMsg(strErrMsg);
             }
 
@@ -339,13 +339,13 @@ namespace ParentProcess
                     if (!SystemParametersInfo(SPI_SETFOREGROUNDLOCKTIMEOUT, 0, (IntPtr)m_dwOldTimeOut, SPIF_SENDCHANGE))
                     {
                         strErrMsg = GetWin32ErrorMsg((UInt32)Marshal.GetLastWin32Error(), "SystemParametersInfo(..., " + m_dwOldTimeOut + ", ...)");
-                        WtiteToLog(strErrMsg);
+                        WriteToLog(strErrMsg);
                     }
                 }
             }
             catch (Exception exc)
             {
-                WtiteToLog(exc.ToString());
+                WriteToLog(exc.ToString());
             }
             finally
             {
@@ -371,12 +371,12 @@ namespace ParentProcess
                     m_runnerChildProcess.RunChildProcess(Handle);
                 if (!m_runnerChildProcess.ExistChildProcess)
                     throw new NullReferenceException(Properties.Resources.ERR_MSG_CREATE_CHILD_PROCESS);
-                m_chidProcessId = m_runnerChildProcess.ChildProcessId;
+                m_childProcessId = m_runnerChildProcess.ChildProcessId;
             }
             catch (Exception exc)
             {
                 string strErrMsg = exc.ToString();
-                WtiteToLog(strErrMsg);
+                WriteToLog(strErrMsg);
                 ShowErrorMsg(strErrMsg);
 
             }
@@ -400,7 +400,7 @@ namespace ParentProcess
             if (!m_runnerChildProcess.ExistChildProcess)
             {
                 if (!btnRunChildProcess.Enabled)
-                    WtiteToLog(Properties.Resources.ERR_MSG_NOT_FOUND_CHILD_PROCESS);
+                    WriteToLog(Properties.Resources.ERR_MSG_NOT_FOUND_CHILD_PROCESS);
                 return;
             }
             // child process exists
@@ -411,7 +411,7 @@ namespace ParentProcess
             if (hForegroundWindow.Equals(IntPtr.Zero))
             {
                 strErrMsg = GetWin32ErrorMsg((UInt32)Marshal.GetLastWin32Error(), "GetForegroundWindow()");
-                WtiteToLog(strErrMsg);
+                WriteToLog(strErrMsg);
                 return;
             }
             int parentThreadId = (int)GetWindowThreadProcessId(Handle, IntPtr.Zero);
@@ -436,7 +436,7 @@ namespace ParentProcess
                     }
                     else
                     { // the child process has no main window: report it and stop the child process
-                        WtiteToLog(Properties.Resources.ERR_MSG_NOT_FOUND_CHILD_WINDOW);
+                        WriteToLog(Properties.Resources.ERR_MSG_NOT_FOUND_CHILD_WINDOW);
                         if (!m_IsShowMsg)
                         {
                             m_IsShowMsg = true;
@@ -444,11 +444,11 @@ namespace ParentProcess
                             Application.DoEvents();
                             ShowErrorMsg(Properties.Resources.ERR_MSG_NOT_FOUND_CHILD_WINDOW);
                             Application.DoEvents();
-                            if (m_chidProcessId != 0)
+                            if (m_childProcessId != 0)
                             {
                                 StopProcess();
-                                KillProcess(m_chidProcessId); // kill the process if it is still running
-                                m_chidProcessId = 0;
+                                KillProcess(m_childProcessId); // kill the process if it is still running
+                                m_childProcessId = 0;
                             }
                             else
                                 StopProcess();
@@ -466,7 +466,7 @@ namespace ParentProcess
 
             if (hActivateWindow.Equals(IntPtr.Zero) || activateProcessId == 0)
             {
-                WtiteToLog(Properties.Resources.ERR_MSG_NOT_FOUND_ACTIVATED_WINDOW_OR_PROCESS);
+                WriteToLog(Properties.Resources.ERR_MSG_NOT_FOUND_ACTIVATED_WINDOW_OR_PROCESS);
                 return;
             }
             isForeground = hForegroundWindow.Equals(hActivateWindow);
@@ -478,14 +478,14 @@ namespace ParentProcess
                 {
                     isAttachThreadOk = true; // error
                     strErrMsg = GetWin32ErrorMsg((UInt32)Marshal.GetLastWin32Error(), "AttachThreadInput(foregroundWindowThreadId, parentThreadId, true)");
-                    WtiteToLog(strErrMsg);
+                    WriteToLog(strErrMsg);
                 }
             }
 
             if (!SetForegroundWindow(hActivateWindow))
             {
                 strErrMsg = GetWin32ErrorMsg((UInt32)Marshal.GetLastWin32Error(), "SetForegroundWindow(hActivateWindow)");
-                WtiteToLog(strErrMsg);
+                WriteToLog(strErrMsg);
             }
 
             if (isNeedAttachThread && !isAttachThreadOk)
@@ -493,7 +493,7 @@ namespace ParentProcess
                 if (!AttachThreadInput(foregroundWindowThreadId, parentThreadId, false))
                 {
                     strErrMsg = GetWin32ErrorMsg((UInt32)Marshal.GetLastWin32Error(), "AttachThreadInput(foregroundWindowThreadId, parentThreadId, false)");
-                    WtiteToLog(strErrMsg);
+                    WriteToLog(strErrMsg);
                 }
             }
 

@@ -101,7 +101,7 @@ namespace ParentProcess.Tests
 
         private static Process ChildProcess(FrmParentProcess form)
         {
-            int id = (int)typeof(FrmParentProcess).GetField("m_chidProcessId", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            int id = (int)typeof(FrmParentProcess).GetField("m_childProcessId", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
             return Process.GetProcessById(id);
         }
 
