@@ -423,7 +423,7 @@ namespace ParentProcess
 
             bool isForeground;
             bool isNeedAttachThread;
-            bool isAttachThreadOk = false;
+            bool isAttachThreadFailed = false;
             int foregroundWindowThreadId = 0;
             if (!(m_isChildProcessMainWindowActivated = !m_isChildProcessMainWindowActivated)) // Activate child process main window
             {
@@ -476,7 +476,7 @@ namespace ParentProcess
                 foregroundWindowThreadId = (int)GetWindowThreadProcessId(hForegroundWindow, IntPtr.Zero);
                 if (!AttachThreadInput(foregroundWindowThreadId, parentThreadId, true))
                 {
-                    isAttachThreadOk = true; // error
+                    isAttachThreadFailed = true;
                     strErrMsg = GetWin32ErrorMsg((UInt32)Marshal.GetLastWin32Error(), "AttachThreadInput(foregroundWindowThreadId, parentThreadId, true)");
                     WriteToLog(strErrMsg);
                 }
@@ -488,7 +488,7 @@ namespace ParentProcess
                 WriteToLog(strErrMsg);
             }
 
-            if (isNeedAttachThread && !isAttachThreadOk)
+            if (isNeedAttachThread && !isAttachThreadFailed)
             {
                 if (!AttachThreadInput(foregroundWindowThreadId, parentThreadId, false))
                 {
