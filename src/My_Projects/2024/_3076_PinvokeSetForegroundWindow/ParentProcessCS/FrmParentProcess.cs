@@ -37,7 +37,7 @@ namespace ParentProcess
 
         int m_childProcessId = 0;
 
-        private bool m_isChildProcessMainWindowActivated = false;
+        private bool m_isParentWindowActivated = false;
 
         private LogFile m_logFile = null;
         private UInt32 m_dwOldTimeOut = 0;
@@ -425,7 +425,7 @@ namespace ParentProcess
             bool isNeedAttachThread;
             bool isAttachThreadFailed = false;
             int foregroundWindowThreadId = 0;
-            if (!(m_isChildProcessMainWindowActivated = !m_isChildProcessMainWindowActivated)) // Activate child process main window
+            if (!(m_isParentWindowActivated = !m_isParentWindowActivated)) // Activate child process main window
             {
                 if (m_runnerChildProcess.ExistChildProcess)
                 {
