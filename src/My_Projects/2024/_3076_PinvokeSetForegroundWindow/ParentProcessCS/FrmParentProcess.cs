@@ -194,7 +194,7 @@ namespace ParentProcess
         {
             if (m.Msg == WM_USER + 10)
             {
-                if (!(m_runnerChildProcess == null))
+                if (m_runnerChildProcess != null)
                 {
                     StopProcess();
 

@@ -22,7 +22,7 @@ namespace ParentProcess
         #endregion
 
         #region properties
-        public bool ExistChildProcess => !(m_childProcess == null);
+        public bool ExistChildProcess => m_childProcess != null;
 
         public IntPtr ChildWindow
         {
@@ -79,7 +79,7 @@ namespace ParentProcess
             }
             finally
             {
-                if (!(m_childProcess == null))
+                if (m_childProcess != null)
                 { // deffered dispose
                     if (!m_childProcess.HasExited) // ended on its own
                         m_childProcess.Kill();
