@@ -415,7 +415,6 @@ namespace ParentProcess
                 return;
             }
             int parentThreadId = (int)GetWindowThreadProcessId(Handle, IntPtr.Zero);
-            UInt32 childThreadId = m_runnerChildProcess.ChildThreadId;
 
             IntPtr hActivateWindow = IntPtr.Zero;
             int activateProcessId = 0;
@@ -567,7 +566,7 @@ namespace ParentProcess
         {
             Dispose(false);
         }
-        #region Implementation of IDisponsible
+        #region Implementation of IDisposable
         public virtual void Dispose()
         {
             Dispose(true);
